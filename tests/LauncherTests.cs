@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -67,7 +68,7 @@ namespace VEO_WebLauncher.Tests
 		[Fact]
 		public void FocusveoBringsRunningVeoToTheFront() {
 			Launcher.StartProcess("VEO.exe");
-			var launcher = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
+			var launcher = Process.Start(new ProcessStartInfo(
 				"mono", "\"" + Path.Combine(Folder, "VEO_WebLauncher.exe") + "\" veo://veo_launcher/focusveo") {
 				UseShellExecute = false, RedirectStandardError = true });
 			var calls = launcher.StandardError.ReadToEnd();
