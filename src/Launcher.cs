@@ -167,28 +167,27 @@ namespace VEO_WebLauncher
 		public static void SendSimpleRequest(string requesturi) {
 			var webbrowser = new WebBrowser();
 			webbrowser.Navigate(requesturi);
-			Thread.Sleep(5000);
+			var until = DateTime.Now.AddMilliseconds(5000);
+			while (DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(10); }
 		}
 		
 		public static bool SendWebRequest(string baseurl, string message) {
 			try {
 				Console.WriteLine("Sending Veo Web Command via WebClient: " + baseurl);
-				var webClient = new WebClient();
-				Console.WriteLine(webClient.DownloadString(baseurl));
+				using (var webClient = new WebClient())
+					Console.WriteLine(webClient.DownloadString(baseurl));
 				Console.ReadLine();
 				
 				Console.WriteLine("Sending Veo Web Command via WebRequest: " + baseurl);
 				var request = WebRequest.Create(baseurl);
                 request.Method = "GET";
-			    var response = request.GetResponse();
+			    using (var response = request.GetResponse()) {
 
-				Console.WriteLine(((HttpWebResponse)response).StatusDescription);
+					Console.WriteLine(((HttpWebResponse)response).StatusDescription);
 
-                var content = new StreamReader(response.GetResponseStream());
-				Console.WriteLine(content.ReadToEnd());
-				
-				content.Close();
-				response.Close();
+					using (var content = new StreamReader(response.GetResponseStream()))
+						Console.WriteLine(content.ReadToEnd());
+				}
 				return true;
 			}
 			catch (WebException webex) {
@@ -206,9 +205,8 @@ namespace VEO_WebLauncher
         {
             try
             {
-                TcpClient tcp = new TcpClient();
-                tcp.Connect(IPAddress.Parse("127.0.0.1"), port);
-                tcp.Close();
+                using (TcpClient tcp = new TcpClient())
+                    tcp.Connect(IPAddress.Parse("127.0.0.1"), port);
                 return true;
             }
             catch (Exception)

@@ -78,7 +78,14 @@ namespace VEO_WebLauncher.Tests
 
 		[Fact]
 		public void VeoLinkStartsVeoWithUserAndFirmThenSendsThePage() {
+			// the browser control navigates only while messages are pumped, which a timer's ticks show
+			var ticks = 0;
+			var timer = new System.Windows.Forms.Timer { Interval = 100 };
+			timer.Tick += (sender, e) => ticks++;
+			timer.Start();
 			var output = Output(() => Launcher.Main(new[] { "veo://veo_link/alice/acme/page" }));
+			timer.Stop();
+			Assert.NotEqual(0, ticks);
 			Assert.Contains("Sending Request to VEO: " + Page, output);
 			Assert.Equal("started: [-user=alice] [-firm=acme]\n", WaitForVeo());
 		}
