@@ -36,7 +36,7 @@ namespace VEO_WebLauncher
 		[STAThread]
 		public static void Main(string[] args)
 		{
-            bool consoleAttached = AttachConsole(ATTACH_PARENT_PROCESS);
+            AttachConsole(ATTACH_PARENT_PROCESS);
             
 			if (args.Length > 0) {
 				var command = args[0].Split('/')[2].ToLower();
@@ -101,7 +101,6 @@ namespace VEO_WebLauncher
                 veopath = args[0].Replace("veo://", BaseUri);
             }
 
-            var maxtries = MaxRetries;
             var delayseconds = RetryInterval / 1000;
 
 			if (!GetProcess("VEO").Any()) {
@@ -118,9 +117,9 @@ namespace VEO_WebLauncher
             }
 
             // Wait for the Port to be available
-            for (var i = 0; !CheckLocalTcpSocket(8084) && i < maxtries; i++)
+            for (var i = 0; !CheckLocalTcpSocket(8084) && i < MaxRetries; i++)
             {
-                Console.WriteLine("VEO Port Not Available will retry again in {0} seconds, {1}/{2} retries left", delayseconds, i, maxtries);
+                Console.WriteLine("VEO Port Not Available will retry again in {0} seconds, {1}/{2} retries left", delayseconds, i, MaxRetries);
                 Thread.Sleep(RetryInterval);
             }
 			
